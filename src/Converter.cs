@@ -69,7 +69,7 @@ class Converter : IDisposable
     /// </summary>
     public static void Retry(Action a) { Retry<object>(() => { a(); return null; }); }
 
-    static object Create(DocKind k) { return Activator.CreateInstance(Type.GetTypeFromProgID(Kinds.ProgId(k))); }
+    static object Create(DocKind k) { return Activator.CreateInstance(Kinds.ProgType(Kinds.ProgId(k))); }
     static bool Running(string processName) { return Process.GetProcessesByName(processName).Length > 0; }
 
     static void Release(object o)
@@ -91,8 +91,8 @@ class Converter : IDisposable
         string pdf = Kinds.PdfPath(src);
 
         // Removes the Zone.Identifier alternate data stream of the source. The result is ignored,
-        // so a file without that stream still proceeds.
-        DeleteFile(src + ":Zone.Identifier");
+        // so a file without that stream still proceeds, and so is a platform without the call.
+        try { DeleteFile(src + ":Zone.Identifier"); } catch { }
 
         // The old PDF is deleted first so that the final existence check proves this run produced
         // the file. A lock or permission error becomes a readable message.

@@ -80,11 +80,11 @@ class MainForm : Form
         // Each folder argument replaces the default folder, so the last one wins, and other
         // non-document paths are ignored; if any document was passed, its first file's folder wins
         // instead.
-        var dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+        var dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', Path.DirectorySeparatorChar);
         var dropped = new List<string>();
         foreach (var p in start)
             if (Directory.Exists(p)) dir = p;
-            else if (Kinds.Of(p) != Kind.None) dropped.Add(p);
+            else if (Kinds.Of(p) != DocKind.None) dropped.Add(p);
         if (dropped.Count > 0)
         {
             dir = Path.GetDirectoryName(dropped[0]);
@@ -98,11 +98,11 @@ class MainForm : Form
     }
 
     /// <summary>
-    /// Ignores case and trailing backslashes, so "C:\a\" matches "c:\A".
+    /// Ignores case and trailing backslashes or platform separators, so "C:\a\" matches "c:\A".
     /// </summary>
     static bool SameDir(string a, string b)
     {
-        return string.Equals(a.TrimEnd('\\'), b.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+        return string.Equals(a.TrimEnd('\\', Path.DirectorySeparatorChar), b.TrimEnd('\\', Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
     }
 
     // ---------------- UI ----------------
@@ -320,7 +320,7 @@ class MainForm : Form
     {
         // A missing or empty path falls back to the program's own folder.
         if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir))
-            dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+            dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', Path.DirectorySeparatorChar);
 
         // 같은 폴더를 다시 읽을 때는 체크 상태를 지키되, 새로 PDF가 필요해진 파일도 고른다
         HashSet<string> keep = null;
@@ -352,7 +352,7 @@ class MainForm : Form
             // Read errors are shown in the status text, and the list is then built from extras
             // alone.
             foreach (var f in Directory.GetFiles(dir))
-                if (Kinds.Of(f) != Kind.None) files.Add(f);
+                if (Kinds.Of(f) != DocKind.None) files.Add(f);
         }
         catch (Exception ex) { progressText.Text = "폴더를 읽지 못했습니다: " + ex.Message; }
         // Only the folder's files are sorted; extras follow in the order they were added, and
@@ -446,7 +446,7 @@ class MainForm : Form
             // was added.
             if (Directory.Exists(p)) { dirHint = p; continue; } // 폴더를 놓으면 그 폴더를 연다
             var kind = Kinds.Of(p);
-            if (kind == Kind.None) { skipped++; continue; }
+            if (kind == DocKind.None) { skipped++; continue; }
 
             // A file already listed is checked again, unless it is NotInstalled, and counts as
             // added, so it is never listed twice.

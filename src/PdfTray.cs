@@ -1,6 +1,6 @@
 /*
  * Sorts a document path into a kind by its extension, then reports the state of the PDF with the
- * same name beside it. States.Of first asks Kinds.Installed, which looks up the kind's COM ProgID
+ * same name beside it. States.Of first asks Kinds.Installed, which looks up the kind's ProgID through ProgType
  * once per kind and caches the answer. When the application is missing, the PDF is not checked at
  * all. Otherwise the PDF's last-write time is compared with the source's, and NeedsPdf marks Old
  * and None for conversion.
@@ -50,10 +50,32 @@ internal static class Kinds
             var pid = ProgId(k);
             // DocKind.None has a null ProgID, so it is cached as not installed without a registry
             // lookup.
-            v = (pid != null && Type.GetTypeFromProgID(pid) != null);
+            v = (pid != null && ProgType(pid) != null);
             installed[k] = v;
         }
         return v;
+    }
+
+    /// <summary>
+    /// The class registered under the ProgID. Where COM activation is not supported (Mono), the
+    /// class carrying that [ProgId] among the assemblies beside the program; null when none.
+    /// </summary>
+    public static Type ProgType(string pid)
+    {
+        try { return Type.GetTypeFromProgID(pid); }
+        catch (NotImplementedException) { }
+        foreach (var f in System.IO.Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+        {
+            Type[] types;
+            try { types = System.Reflection.Assembly.LoadFrom(f).GetTypes(); }
+            catch (Exception) { continue; } // 읽을 수 없는 어셈블리는 건너뛴다
+            foreach (var t in types)
+            {
+                var a = (System.Runtime.InteropServices.ProgIdAttribute)Attribute.GetCustomAttribute(t, typeof(System.Runtime.InteropServices.ProgIdAttribute));
+                if (a != null && a.Value == pid) return t;
+            }
+        }
+        return null;
     }
 
     /// <summary>

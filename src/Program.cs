@@ -69,12 +69,32 @@ internal static class Program
                 using (var bmp = new System.Drawing.Bitmap(f.Width, f.Height))
                 {
                     f.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, f.Width, f.Height));
+                    DrawChildren(f, f, bmp);
                     bmp.Save(shot, System.Drawing.Imaging.ImageFormat.Png);
                 }
                 return 0;
             }
             Application.Run(f);
             return 0;
+        }
+    }
+
+    /// <summary>
+    /// Under Mono, whose DrawToBitmap draws the control alone, draws each visible child over its
+    /// parent, back to front, at its place in the window. Elsewhere DrawToBitmap drew them already.
+    /// </summary>
+    private static void DrawChildren(Control c, Form f, System.Drawing.Bitmap bmp)
+    {
+        // Mono's collection also holds the control's own parts, such as a list's header and items.
+        System.Reflection.MethodInfo all = c.Controls.GetType().GetMethod("GetAllControls", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        Control[] kids = all != null ? (Control[])all.Invoke(c.Controls, null) : new Control[0];
+        for (int i = kids.Length - 1; i >= 0; i--)
+        {
+            Control k = kids[i];
+            if (!k.Visible) continue;
+            System.Drawing.Point p = k.PointToScreen(System.Drawing.Point.Empty);
+            k.DrawToBitmap(bmp, new System.Drawing.Rectangle(p.X - f.Left, p.Y - f.Top, k.Width, k.Height));
+            DrawChildren(k, f, bmp);
         }
     }
 

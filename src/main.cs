@@ -5,15 +5,12 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 
-enum DocKind { Pdf, Image, Txt, Msg, Eml }
-enum PdfState { Pending, OkOpened, ErrOpened };
-
 class Entry
 {
     public string Path;
     public DocKind Kind;
     /// <summary>
-    /// Starts as Pending, the enum's zero value, until assigned.
+    /// Starts as Fresh, the enum's zero value, until assigned.
     /// </summary>
     public PdfState State;
 }
