@@ -513,9 +513,9 @@ class MainForm : Form
     {
         if (list.SelectedItems.Count == 0) return;
         // Uses only the first selected row; Kinds.PdfPath gives the PDF path expected beside the
-        // original.
+        // original. Where the shell cannot start a document (Mono), xdg-open opens it.
         var pdf = Kinds.PdfPath(((Entry)list.SelectedItems[0].Tag).Path);
-        if (File.Exists(pdf)) { try { Process.Start(pdf); } catch { } }
+        if (File.Exists(pdf)) { try { Process.Start(pdf); } catch { try { Process.Start("xdg-open", "\"" + pdf + "\""); } catch { } } }
         else progressText.Text = "아직 PDF가 없습니다.";
     }
 

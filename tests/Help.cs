@@ -34,12 +34,12 @@ static class Help
     }
 
     /// <summary>Puts a recording explorer.exe first on PATH; returns the file it writes its arguments to.</summary>
-    public static string FakeExplorer()
+    public static string FakeProgram(string name)
     {
         var d = Fixture();
-        var log = Path.Combine(d, "explorer.log");
-        File.WriteAllText(Path.Combine(d, "explorer.exe"), "#!/bin/sh\necho \"$*\" >> \"" + log + "\"\n");
-        Process.Start("chmod", "+x \"" + Path.Combine(d, "explorer.exe") + "\"").WaitForExit();
+        var log = Path.Combine(d, name + ".log");
+        File.WriteAllText(Path.Combine(d, name), "#!/bin/sh\necho \"$*\" >> \"" + log + "\"\n");
+        Process.Start("chmod", "+x \"" + Path.Combine(d, name) + "\"").WaitForExit();
         Environment.SetEnvironmentVariable("PATH", d + ":" + Environment.GetEnvironmentVariable("PATH"));
         return log;
     }

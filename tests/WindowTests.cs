@@ -124,15 +124,20 @@ public class WindowTests
     }
 
     [Fact]
-    public void Open_pdf_says_when_there_is_none_and_location_starts_explorer()
+    public void Open_pdf_starts_the_pdf_or_says_there_is_none_and_location_starts_explorer()
     {
-        var log = Help.FakeExplorer();
+        var log = Help.FakeProgram("explorer.exe");
+        var opened = Help.FakeProgram("xdg-open");
         var d = Help.Fixture("a.docx");
         using (var f = Help.Window(d))
         {
             Row(f, "a.docx").Selected = true;
             Raise(List(f), "OnDoubleClick", EventArgs.Empty);
             Assert.Equal("아직 PDF가 없습니다.", Status(f));
+            File.WriteAllText(d + "/a.pdf", "%PDF");
+            Menu(f, "PDF 열기");
+            System.Threading.Thread.Sleep(500);
+            Assert.Contains(d + "/a.pdf", File.ReadAllText(opened));
             Menu(f, "파일 위치 열기");
             System.Threading.Thread.Sleep(500);
             Assert.Contains("/select," + d + "/a.docx", File.ReadAllText(log));
@@ -142,7 +147,7 @@ public class WindowTests
     [Fact]
     public void Convert_buttons_make_pdfs_and_report_failures()
     {
-        var log = Help.FakeExplorer();
+        var log = Help.FakeProgram("explorer.exe");
         var d = Help.Fixture("a.docx", "d.hwpx");
         File.WriteAllText(d + "/bad.hwp", "not a document");
         using (var f = Help.Window(d))
