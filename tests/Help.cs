@@ -33,13 +33,14 @@ static class Help
         return text;
     }
 
-    /// <summary>Puts a recording explorer.exe first on PATH; returns the file it writes its arguments to.</summary>
+    /// <summary>Puts a recording program of this name first on PATH; returns the file it writes its arguments to.</summary>
     public static string FakeProgram(string name)
     {
         var d = Fixture();
-        var log = Path.Combine(d, name + ".log");
-        File.WriteAllText(Path.Combine(d, name), "#!/bin/sh\necho \"$*\" >> \"" + log + "\"\n");
-        Process.Start("chmod", "+x \"" + Path.Combine(d, name) + "\"").WaitForExit();
+        var exe = Path.Combine(d, name);
+        var log = exe + ".log";
+        File.WriteAllText(exe, "#!/bin/sh\necho \"$*\" >> \"" + log + "\"\n");
+        Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
         Environment.SetEnvironmentVariable("PATH", d + ":" + Environment.GetEnvironmentVariable("PATH"));
         return log;
     }
