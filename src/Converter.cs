@@ -12,11 +12,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Microsoft.Win32.SafeHandles;
 
 class Converter : IDisposable
 {
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     static extern bool DeleteFile(string path);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    static extern SafeFileHandle CreateFile(string path, uint access, FileShare share, IntPtr security, FileMode mode, uint flags, IntPtr template);
 
     /// <summary>
     /// When true, Excel exports the whole workbook; when false, only the first worksheet.
@@ -90,10 +93,6 @@ class Converter : IDisposable
 
         string pdf = Kinds.PdfPath(src);
 
-        // Removes the Zone.Identifier alternate data stream of the source. The result is ignored,
-        // so a file without that stream still proceeds, and so is a platform without the call.
-        try { DeleteFile(src + ":Zone.Identifier"); } catch { }
-
         // The old PDF is deleted first so that the final existence check proves this run produced
         // the file. A lock or permission error becomes a readable message.
         if (File.Exists(pdf))
@@ -103,12 +102,27 @@ class Converter : IDisposable
             catch (UnauthorizedAccessException) { throw new Exception("같은 이름의 PDF를 바꿀 권한이 없음"); }
         }
 
-        switch (k)
+        // Removes the Zone.Identifier alternate data stream of the source for the conversion and
+        // writes it back afterwards. Errors are ignored, so a file without that stream still
+        // proceeds, and so does a platform without the calls.
+        string zone = src + ":Zone.Identifier";
+        byte[] mark = null;
+        try { using (var fs = new FileStream(CreateFile(zone, 0x80000000, FileShare.Read, IntPtr.Zero, FileMode.Open, 0, IntPtr.Zero), FileAccess.Read)) { mark = new byte[fs.Length]; fs.Read(mark, 0, mark.Length); } } catch { }
+        try { DeleteFile(zone); } catch { }
+
+        try
         {
-            case DocKind.Excel: Excel(src, pdf); break;
-            case DocKind.Hwp: Hwp(src, pdf); break;
-            case DocKind.Word: Word(src, pdf); break;
-            case DocKind.Ppt: Ppt(src, pdf); break;
+            switch (k)
+            {
+                case DocKind.Excel: Excel(src, pdf); break;
+                case DocKind.Hwp: Hwp(src, pdf); break;
+                case DocKind.Word: Word(src, pdf); break;
+                case DocKind.Ppt: Ppt(src, pdf); break;
+            }
+        }
+        finally
+        {
+            if (mark != null) try { using (var fs = new FileStream(CreateFile(zone, 0x40000000, FileShare.None, IntPtr.Zero, FileMode.Create, 0, IntPtr.Zero), FileAccess.Write)) fs.Write(mark, 0, mark.Length); } catch { }
         }
 
         if (!File.Exists(pdf)) throw new Exception("PDF가 만들어지지 않음");

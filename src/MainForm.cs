@@ -148,7 +148,7 @@ class MainForm : Form
         // 창 맨 아래
         var status = new Panel { Dock = DockStyle.Bottom, Height = S(28), BackColor = Color.FromArgb(246, 247, 249) };
         // Draws a one-pixel line along the top edge of the status bar.
-        status.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Line), 0, 0, status.Width, 0);
+        status.Paint += (s, e) => { using (var pen = new Pen(Line)) e.Graphics.DrawLine(pen, 0, 0, status.Width, 0); };
         var about = new Label
         {
             Text = "PDF 만들기 v1.0 · 만든 사람 Example Author",
