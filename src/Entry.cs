@@ -1,5 +1,5 @@
 /*
- * Entry pairs a document's path with its kind and open state.
+ * Entry pairs a document's path with its kind and the state of its PDF.
  */
 using System.Drawing;
 using System.IO;
