@@ -133,7 +133,7 @@ class Converter : IDisposable
         if (xl == null)
         {
             xl = Create(DocKind.Excel);
-            Retry(delegate { dynamic xl2 = xl; xl2.Visible = false; xl2.DisplayAlerts = false; xl2.AskToUpdateLinks = false; });
+            Retry(delegate { dynamic x = xl; x.Visible = false; x.DisplayAlerts = false; x.AskToUpdateLinks = false; });
             // Unlike the Retry-wrapped properties above, this setting is attempted once and its
             // failure is ignored.
             try { dynamic xlSec = xl; xlSec.AutomationSecurity = 3; } catch { }
@@ -149,9 +149,9 @@ class Converter : IDisposable
             // Refresh, then wait for asynchronous queries, then run a full recalculation, with a
             // Ready wait after each step, so the exported values are current.
             Retry(delegate { dynamic w = wb; w.RefreshAll(); });
-            Retry(delegate { dynamic xlf2 = xl; xlf2.CalculateUntilAsyncQueriesDone(); });
+            Retry(delegate { xlf.CalculateUntilAsyncQueriesDone(); });
             WaitExcel();
-            Retry(delegate { dynamic xlf3 = xl; xlf3.CalculateFull(); });
+            Retry(delegate { xlf.CalculateFull(); });
             WaitExcel();
 
             // Worksheets[1] is the first sheet because the collection is one-based.
@@ -282,7 +282,7 @@ class Converter : IDisposable
             {
                 dynamic xlf = xl;
                 if ((int)xlf.Workbooks.Count == 0)
-                    Retry(delegate { dynamic x = xl; x.Quit(); });
+                    Retry(delegate { xlf.Quit(); });
             }
             catch { }
             // Each object is released and nulled even if quitting failed, so a later Convert would

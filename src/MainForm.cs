@@ -559,7 +559,7 @@ class MainForm : Form
         using (var d = new OpenFileDialog
         {
             Multiselect = true,
-            Filter = "문서 (엑셀·한글·워드·파워포인트)|*.xlsx;*.xlsm;*.xls;*.hwpx;*.hwp;*.docx;*.doc;*.pptx;*.ppt|모든 파일|*.*",
+            Filter = Kinds.Filter,
             InitialDirectory = folder,
             Title = "PDF로 만들 파일 고르기"
         })

@@ -44,12 +44,11 @@ internal static class Program
             else if (File.Exists(a) || Directory.Exists(a)) files.Add(Path.GetFullPath(a));
         }
 
-        string shotPath = shot;
         Application.ThreadException += (s, e) =>
         {
             // In shot mode an unhandled UI-thread exception goes to the shot path plus ".err" and
             // the process exits with code 8 instead of showing a dialog.
-            if (shotPath != null) { File.WriteAllText(shotPath + ".err", e.Exception.ToString()); Environment.Exit(8); }
+            if (shot != null) { File.WriteAllText(shot + ".err", e.Exception.ToString()); Environment.Exit(8); }
             MessageBox.Show("예상하지 못한 오류가 났습니다:\n" + e.Exception.Message + "\n\n문의: " + Contact,
                 "PDF 만들기", MessageBoxButtons.OK, MessageBoxIcon.Error);
         };
